@@ -61,9 +61,9 @@ namespace VN
                     // Close if-chain if dedent
                     else if (blockStack.Peek() is IfChain chain)
                     {
-                        // An if-chain closes only on a strict dedent; elif and else sit at the
-                        // same indent as their if and must keep it open.
-                        if (indent < chain.indent)
+                        // An if-chain closes on a dedent, or on a line at its own indent that is
+                        // not elif, else or endif; those keep it open.
+                        if (indent < chain.indent || (indent == chain.indent && !ContinuesIfChain(trimmed)))
                         {
                             blockStack.Pop();
                             PatchIfChainEnd(script, chain, lineNo);
@@ -224,11 +224,12 @@ namespace VN
                 // if
                 if (trimmed.StartsWith("if ", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Only the single-comparison form is accepted here; and/or conditions are
-                    // parsed only in menu options.
+                    // The single-comparison form is read here; a condition with and/or goes
+                    // through ParseIfExpr, as menu option conditions do.
                     var m = Regex.Match(trimmed, @"^if\s+(!?)([A-Za-z0-9_\.]+)\s*(==|!=|>=|<=|>|<)?\s*([A-Za-z0-9_\-\.]+|""[^""]*"")?\s*:\s*$", RegexOptions.IgnoreCase);
+                    Instruction condInst = null;
                     if (!m.Success)
-                        Throw(fileName, lineNo, raw, FirstNonWsColumn(raw), "Bad if syntax. Use: if seen:  or if trust >= 3:");
+                        condInst = ParseIfExpr(trimmed, "if", raw, fileName, lineNo, "Bad if syntax. Use: if seen:  or if trust >= 3:");
 
                     // old single-cond form (no and/or)
                     bool negate = m.Groups[1].Value == "!";
@@ -242,7 +243,7 @@ namespace VN
                     }
 
                     int condIdx = script.instructions.Count;
-                    script.instructions.Add(new IfInst(lineNo, v, negate, op, rhs));
+                    script.instructions.Add(condInst ?? new IfInst(lineNo, v, negate, op, rhs));
 
                     var chain = new IfChain { indent = indent };
                     chain.ifIdx.Add(condIdx);
@@ -263,8 +264,9 @@ namespace VN
                         Throw(fileName, lineNo, raw, FirstNonWsColumn(raw), "elif after else:");
 
                     var m = Regex.Match(trimmed, @"^elif\s+(!?)([A-Za-z0-9_\.]+)\s*(==|!=|>=|<=|>|<)?\s*([A-Za-z0-9_\-\.]+|""[^""]*"")?\s*:\s*$", RegexOptions.IgnoreCase);
+                    Instruction condInst = null;
                     if (!m.Success)
-                        Throw(fileName, lineNo, raw, FirstNonWsColumn(raw), "Bad elif syntax. Use: elif trust >= 3:");
+                        condInst = ParseIfExpr(trimmed, "elif", raw, fileName, lineNo, "Bad elif syntax. Use: elif trust >= 3:");
 
                     // old single-cond form (no and/or)
                     bool negate = m.Groups[1].Value == "!";
@@ -279,7 +281,7 @@ namespace VN
 
                     // Previous if's false branch goes to the new if
                     int prevJumpIdx = chain.ifIdx[chain.ifIdx.Count - 1];
-                    ((IfInst)script.instructions[prevJumpIdx]).elsePc = script.instructions.Count + 1; // +1 because we add Else first then If
+                    SetElsePc(script.instructions[prevJumpIdx], script.instructions.Count + 1); // +1 because we add Else first then If
 
                     int elseIdx = script.instructions.Count;
                     // Placeholder reached when the previous branch finishes; its endPc is filled
@@ -288,7 +290,7 @@ namespace VN
                     chain.elseIdx.Add(elseIdx);
 
                     int condIdx = script.instructions.Count;
-                    script.instructions.Add(new IfInst(lineNo, v, negate, op, rhs));
+                    script.instructions.Add(condInst ?? new IfInst(lineNo, v, negate, op, rhs));
                     chain.ifIdx.Add(condIdx);
 
                     continue;
@@ -306,7 +308,7 @@ namespace VN
                     chain.elseUsed = true;
 
                     int prevJumpIdx = chain.ifIdx[chain.ifIdx.Count - 1];
-                    ((IfInst)script.instructions[prevJumpIdx]).elsePc = script.instructions.Count + 1;
+                    SetElsePc(script.instructions[prevJumpIdx], script.instructions.Count + 1);
 
                     int elseIdx = script.instructions.Count;
                     script.instructions.Add(new ElseInst(lineNo));
@@ -963,12 +965,41 @@ namespace VN
 
             // patch internal jumps to end
             foreach (int idx in chain.ifIdx)
-                ((IfInst)script.instructions[idx]).endPc = endPc;
+                if (script.instructions[idx] is IfExprInst x) x.endPc = endPc;
+                else ((IfInst)script.instructions[idx]).endPc = endPc;
 
             foreach (int idx in chain.elseIdx)
                 ((ElseInst)script.instructions[idx]).endPc = endPc;
 
             script.instructions.Add(new EndIfInst(lineNo));
+        }
+
+        /// <summary>
+        /// elif, else and endif at an if's own indent belong to its chain; any other line there
+        /// closes it.
+        /// </summary>
+        private static bool ContinuesIfChain(string trimmed)
+        {
+            return trimmed.StartsWith("elif ", StringComparison.OrdinalIgnoreCase)
+                || Regex.IsMatch(trimmed, @"^(else\s*:|endif)\s*$", RegexOptions.IgnoreCase);
+        }
+
+        /// <summary>
+        /// The and/or form of if and elif: "if a == 1 and b:" gives an IfExprInst whose condition
+        /// is read by ParseBoolExpr.
+        /// </summary>
+        private static IfExprInst ParseIfExpr(string trimmed, string keyword, string raw, string fileName, int lineNo, string error)
+        {
+            var m = Regex.Match(trimmed, "^" + keyword + @"\s+(.+?)\s*:\s*$", RegexOptions.IgnoreCase);
+            if (!m.Success)
+                Throw(fileName, lineNo, raw, FirstNonWsColumn(raw), error);
+            return new IfExprInst(lineNo, ParseBoolExpr(m.Groups[1].Value, fileName, lineNo));
+        }
+
+        private static void SetElsePc(Instruction condInst, int elsePc)
+        {
+            if (condInst is IfExprInst x) x.elsePc = elsePc;
+            else ((IfInst)condInst).elsePc = elsePc;
         }
 
         private static bool TryParseAudioInst(string trimmed, string file, int lineNo, out Instruction inst)

@@ -141,10 +141,10 @@ namespace VN
             else
                 img = GetOrCreateActorImage(target, parent);
 
-            // All layer overlays share the "layer:*" sprite path pattern, but each target and
-            // sprite pair gets its own image through the key above, so showing a new sprite on a
-            // layer adds an image instead of replacing the old one.
-            var sprite = LoadSprite(NovelAutoPath.ResolveSpritePath(target.StartsWith("layer:", StringComparison.OrdinalIgnoreCase) ? "layer:*" : target, spriteId));
+            // A layer overlay's sprite comes from that layer's folder, and each target and sprite
+            // pair gets its own image through the key above, so showing a new sprite on a layer
+            // adds an image instead of replacing the old one.
+            var sprite = LoadSprite(NovelAutoPath.ResolveSpritePath(target, spriteId, onLayer));
             img.sprite = sprite;
             img.enabled = sprite != null;
 
@@ -159,7 +159,7 @@ namespace VN
 
             if (tr != TransitionType.None && time > 0f)
             {
-                yield return FadeImage(img, from: 0f, to: 1f, tr, time);
+                yield return FadeImage(img, 0f, 1f, tr, time);
             }
             else
             {
@@ -178,7 +178,7 @@ namespace VN
             if (tr == TransitionType.Dissolve && time <= 0f) time = defaultDissolveTime;
 
             if (tr != TransitionType.None && time > 0f)
-                yield return FadeImage(img, from: 1f, to: 0f, tr, time);
+                yield return FadeImage(img, 1f, 0f, tr, time);
 
             img.enabled = false;
         }
@@ -410,7 +410,7 @@ namespace VN
                 // idx is copied per loop pass so each listener keeps its own index.
                 b.onClick.AddListener(() => _choiceIndex = idx);
 
-                var t = b.GetComponentInChildren<TMP_Text>();
+                var t = b.GetComponentInChildren<TMP_Text>(true);
                 if (t != null) t.text = options[i].text;
             }
 

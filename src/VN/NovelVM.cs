@@ -1075,6 +1075,8 @@ namespace VN
             // -------------------- Variables --------------------
             if (inst is SetInst setInst)
             {
+                // A load restores the variables from the save, so replaying a set would apply it twice.
+                if (fastForward) yield break;
                 var cur = GetVarRawOrNull(setInst.var);
                 var nv = ApplySet(cur, setInst.op, setInst.value);
                 SetVarRaw(setInst.var, nv);

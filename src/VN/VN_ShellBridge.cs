@@ -12,5 +12,4 @@ namespace VN
     public enum TransitionType { None, Fade, Dissolve }
     public enum EaseType { Linear, In, Out, InOut }
     public enum VNPlatformProfile { Auto, Desktop, Mobile, TV }
-    public enum VNSaveRootMode { PersistentDataPath, MyDocuments, CustomAbsolutePath }
 }
