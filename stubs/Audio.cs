@@ -26,7 +26,7 @@ namespace UnityEngine
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
         public void Pause() => isPlaying = false;
-        public void UnPause() => isPlaying = clip != null;
+        public void UnPause() => isPlaying = true;
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => lastOneShot = clip;
     }
 }

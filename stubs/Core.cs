@@ -102,13 +102,12 @@ namespace UnityEngine
     {
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float time { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
 
         internal static void Reset()
         {
-            deltaTime = unscaledDeltaTime = time = 0f;
+            deltaTime = unscaledDeltaTime = 0f;
             timeScale = 1f;
             frameCount = 0;
         }

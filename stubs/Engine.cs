@@ -55,7 +55,6 @@ namespace UnityEngine
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
             Time.deltaTime = deltaTime * Time.timeScale;
-            Time.time += Time.deltaTime;
 
             if (pendingScene != null) LoadPendingScene();
 

@@ -70,7 +70,6 @@ namespace UnityEngine
                 if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
