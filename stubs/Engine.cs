@@ -154,7 +154,7 @@ namespace UnityEngine
             {
                 var t = f.FieldType;
                 bool make = typeof(UnityEventBase).IsAssignableFrom(t)
-                    || (t.IsClass && t.IsSerializable && !typeof(Object).IsAssignableFrom(t) && t != typeof(string) && !t.IsArray && !t.IsGenericType);
+                    || (t.IsClass && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Object).IsAssignableFrom(t) && t != typeof(string) && !t.IsArray && !t.IsGenericType);
                 if (make && f.GetValue(mb) == null && t.GetConstructor(Type.EmptyTypes) != null)
                     f.SetValue(mb, Activator.CreateInstance(t));
             }
@@ -448,7 +448,7 @@ namespace UnityEngine
         {
             for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsInitOnly && !f.IsNotSerialized)
+                    if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)))
                         yield return f;
         }
 
@@ -469,7 +469,7 @@ namespace UnityEngine
                     return copy;
             }
             var type = v.GetType();
-            if (type.IsValueType || !type.IsSerializable) return v;
+            if (type.IsValueType || !type.IsDefined(typeof(SerializableAttribute), false)) return v;
             var clone = RuntimeHelpers.GetUninitializedObject(type);
             foreach (var f in SerializedFields(type))
                 f.SetValue(clone, CopyValue(f.GetValue(v), map));
