@@ -77,11 +77,24 @@ public abstract class GameTest : IDisposable
         Assert.Contains(text, Body);
     }
 
+    /// <summary>Advances one line at a time until a menu is shown.</summary>
+    protected void NextUntilMenu()
+    {
+        for (int i = 0; i < 12 && !Stage.choicesPanel.gameObject.activeSelf; i++) Do("next");
+        Assert.True(Stage.choicesPanel.gameObject.activeSelf, "a menu is shown");
+    }
+
+    /// <summary>Advances one line at a time until the story has entered the given scene.</summary>
+    protected void NextUntilScene(string scene)
+    {
+        for (int i = 0; i < 6 && SceneName != scene; i++) Do("next");
+        Assert.Equal(scene, SceneName);
+    }
+
     /// <summary>A new game, played up to its first menu.</summary>
     protected void ToFirstMenu()
     {
         NewGame();
-        for (int i = 0; i < 12 && !Stage.choicesPanel.gameObject.activeSelf; i++) Do("next");
-        Assert.True(Stage.choicesPanel.gameObject.activeSelf, "the first menu is shown");
+        NextUntilMenu();
     }
 }

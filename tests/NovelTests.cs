@@ -91,11 +91,11 @@ public sealed class NovelTests : GameTest
     {
         ToFirstMenu();
         Do("2");
-        for (int i = 0; i < 4 && SceneName != "Forest"; i++) Do("next");
+        NextUntilScene("Forest");
         Do("touch GroveDoor");
         NextUntil("Wait, there is a letter tucked under the lantern.");
         NextUntil("A letter from the grove keeper, addressed to Mira!");
-        for (int i = 0; i < 4 && !Stage.choicesPanel.gameObject.activeSelf; i++) Do("next");
+        NextUntilMenu();
         Do("click Go home");
         Assert.Equal("Mira of Vel walks home as the market closes.", Body);
         // to_shop follows in the file; after end nothing more runs.
@@ -116,7 +116,7 @@ public sealed class NovelTests : GameTest
         Assert.Equal(-500f, mira.rectTransform.anchoredPosition.x);
         Assert.Equal(1f, mira.color.a);
 
-        for (int i = 0; i < 12 && !Stage.choicesPanel.gameObject.activeSelf; i++) Do("next");
+        NextUntilMenu();
         Stage.choicesPanel.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TMP_Text>().text == "The potion shop").Click();
         var xs = new List<float>();
         float fade = 0f;

@@ -41,7 +41,7 @@ public sealed class SaveTests : GameTest
         }
 
         Do("esc", "esc");
-        for (int i = 0; i < 12 && !Stage.choicesPanel.gameObject.activeSelf; i++) Do("next");
+        NextUntilMenu();
         Do("click The potion shop");
         Do("esc", "click Load", "click LoadSlot_2");
         Assert.Equal("Load slot 2?", ConfirmText("menu"));

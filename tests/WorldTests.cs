@@ -27,8 +27,7 @@ public sealed class WorldTests : GameTest
     {
         ToFirstMenu();
         Do("click The potion shop");
-        for (int i = 0; i < 4 && SceneName != "Shop"; i++) Do("next");
-        Assert.Equal("Shop", SceneName);
+        NextUntilScene("Shop");
 
         Do("click Начать");
         Serve("Давно", "Лунная", "Роса");
@@ -38,8 +37,7 @@ public sealed class WorldTests : GameTest
         Assert.Equal("Game", SceneName);
         Assert.Equal("A good night's trade! We have 50 coins now.", Body);
 
-        for (int i = 0; i < 6 && SceneName != "Forest"; i++) Do("next");
-        Assert.Equal("Forest", SceneName);
+        NextUntilScene("Forest");
         Do("touch GroveDoor");
         Assert.Equal("Game", SceneName);
         Assert.Equal("You found the grove, and Mira trusted you all the way.", Body);
