@@ -113,8 +113,9 @@ public sealed class Player
     }
 
     /// <summary>
-    /// The screen as text: the scene, each active text's visible part, each active button, each shown
-    /// image, the music playing and the last one-shot sounds.
+    /// The screen as text: the scene, each active text's visible part, each active button and slider,
+    /// each shown image with its place on the stage, each thumbnail, the music playing with the
+    /// mixer's music and master levels, and the last one-shot sounds.
     /// </summary>
     public string Screen()
     {
@@ -128,12 +129,20 @@ public sealed class Player
         {
             foreach (var music in new[] { audio.musicA, audio.musicB })
                 if (music != null && music.isPlaying && music.clip != null)
-                    sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "music: {0} {1:0.00}", music.clip.name, music.volume));
+                    sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "music: {0} {1:0.00}", music.clip.name, music.volume) + Levels(audio));
             foreach (var (label, source) in new[] { ("sfx", audio.sfx), ("voice", audio.voice), ("ui", audio.ui) })
                 if (source != null && source.lastOneShot != null)
                     sb.AppendLine($"{label}: {source.lastOneShot.name}");
         }
         return sb.ToString();
+    }
+
+    /// <summary>The mixer's music and master levels, as " (music -4.4 dB, master 0.0 dB)"; empty without a mixer.</summary>
+    static string Levels(VNAudioManager audio)
+    {
+        if (audio.mixer == null || !audio.mixer.GetFloat(audio.musicParam, out var music) || !audio.mixer.GetFloat(audio.masterParam, out var master))
+            return "";
+        return string.Format(CultureInfo.InvariantCulture, " (music {0:0.0} dB, master {1:0.0} dB)", music, master);
     }
 
     static void Draw(GameObject go, bool inButton, StringBuilder sb)
@@ -151,12 +160,23 @@ public sealed class Player
             if (visible.Length > 0) sb.AppendLine(visible);
         }
 
+        var slider = go.GetComponent<Slider>();
+        if (slider != null)
+            sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0}: {1:0.00}", slider.name, slider.value));
+
         var image = go.GetComponent<Image>();
         if (image != null && image.enabled && image.sprite != null)
         {
-            var p = image.rectTransform.anchoredPosition;
+            // The place on the stage: its own position plus its parents', so a layer's parallax shows.
+            var p = Vector2.zero;
+            for (var t = go.transform; t != null; t = t.parent)
+                if (t is RectTransform rt) p += rt.anchoredPosition;
             sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "image: {0} at ({1:0}, {2:0})", image.sprite.name, p.x, p.y));
         }
+
+        var thumb = go.GetComponent<RawImage>();
+        if (thumb != null && thumb.enabled && thumb.texture != null)
+            sb.AppendLine($"thumb: {thumb.texture.width}x{thumb.texture.height}");
 
         for (int i = 0; i < go.transform.childCount; i++)
             Draw(go.transform.GetChild(i).gameObject, inButton || button != null, sb);

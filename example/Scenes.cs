@@ -1,6 +1,7 @@
 using System.Reflection;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -260,14 +261,16 @@ public static class Scenes
 
     /// <summary>
     /// The service prefabs dropped in every scene, in their wake order: the settings come before
-    /// the audio manager, which reads them in Awake. Their singleton guards keep one of each.
+    /// the audio manager, which reads them in Awake. Their singleton guards keep one of each. The
+    /// audio manager's prefab holds the game's mixer asset, with the five volumes it exposes.
     /// </summary>
     static VNSceneRouter Services()
     {
         new GameObject("VNSettingsService").AddComponent<VNSettingsService>();
         new GameObject("VNLocalizationService").AddComponent<VNLocalizationService>();
         new GameObject("VNInputRouter").AddComponent<VNInputRouter>();
-        new GameObject("VNAudioManager").AddComponent<VNAudioManager>();
+        new GameObject("VNAudioManager").AddComponent<VNAudioManager>().mixer =
+            new AudioMixer("MasterVol", "MusicVol", "SfxVol", "VoiceVol", "UiVol");
         return new GameObject("VNSceneRouter").AddComponent<VNSceneRouter>();
     }
 

@@ -56,6 +56,8 @@ public sealed class AudioTests : GameTest
     {
         Player.Start("MainMenu");
         var audio = VNAudioManager.I;
+        // Without the scene's mixer, the volumes go to the sources.
+        audio.mixer = null;
         audio.SetBusVolume(VNAudioBus.Master, 0.5f);
         audio.SetBusVolume(VNAudioBus.Sfx, 0.5f);
         Assert.Equal(0.25f, audio.sfx.volume, 3);

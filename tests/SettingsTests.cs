@@ -15,6 +15,7 @@ public sealed class SettingsTests : GameTest
         Player.Start("MainMenu");
         Assert.Equal(0.6f, VNSettingsService.I.current.music01, 3);
         Assert.Equal(0.6f, VNAudioManager.I.GetBusVolume(VNAudioBus.Music), 3);
+        Assert.Equal(-4.437f, MusicDb(), 2);
 
         Do("click Load");
         Assert.Equal("Slot 1 (empty)", Label("LoadSlot_1"));
@@ -26,5 +27,14 @@ public sealed class SettingsTests : GameTest
 
         Do("esc", "click New Game");
         Assert.Equal("Ночной рынок Вела открывается в сумерках.", Body);
+        // The story's music fades in at full source volume; the mixer still holds the setting.
+        Assert.Equal("town", VNAudioManager.I.musicA.isPlaying ? VNAudioManager.I.musicA.clip.name : VNAudioManager.I.musicB.clip.name);
+        Assert.Equal(-4.437f, MusicDb(), 2);
+    }
+
+    static float MusicDb()
+    {
+        Assert.True(VNAudioManager.I.mixer.GetFloat("MusicVol", out var db));
+        return db;
     }
 }
