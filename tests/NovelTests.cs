@@ -177,13 +177,17 @@ public sealed class NovelTests : GameTest
         NewGame();
         NextUntil("So, where do we start?");
 
+        // Ctrl held on a seen line that is already waiting, with no advance press.
         Restart();
-        Player.Start("MainMenu");
-        Do("hold ctrl", "click New Game");
+        NewGame();
+        Assert.Equal("The night market of Vel opens at dusk.", Body);
+        Assert.False(Stage.IsPrinting);
+        Do("hold ctrl");
         Assert.Equal("Back again? The stalls remember you.", Body);
         Assert.False(Stage.playback.skip);
 
-        Do("release ctrl", "auto", "next");
+        // Auto turned on while the line waits.
+        Do("release ctrl", "auto", "wait 1");
         Assert.Equal("Between us, trust stands at 2.", Body);
         Do("wait 4");
         Assert.Equal("The lanterns flicker, and the moment plays itself again.", Body);

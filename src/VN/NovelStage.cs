@@ -313,11 +313,13 @@ namespace VN
             float autoTimer = 0f;
             float autoTarget = float.MaxValue;
 
-            if (playback != null && playback.auto)
+            if (playback != null)
             {
                 // Auto-advance delay is a fixed delay plus reading time, with short lines counted
                 // as at least autoMinChars. Example: autoMinChars 20, a 10-char line, 20 chars/s
-                // and 1 s delay gives 1 + 20/20 = 2 s.
+                // and 1 s delay gives 1 + 20/20 = 2 s. It is set whatever auto is now, so auto
+                // turned on while the line waits counts towards it; the timer runs only while auto
+                // is on.
                 float chars = Mathf.Max(playback.autoMinChars, (text ?? "").Length);
                 float reading = chars / Mathf.Max(1f, playback.autoCharsPerSec);
                 autoTarget = playback.autoDelay + reading;
@@ -326,6 +328,11 @@ namespace VN
             while (waiting)
             {
                 while (_paused) yield return null;
+
+                // Skip turned on while the line waits (holding Ctrl) ends it, as in the typing
+                // loop.
+                if (playback != null && playback.skip)
+                    yield break;
 
                 if (input != null && input.AdvancePressedThisFrame())
                     waiting = false;
