@@ -1,4 +1,3 @@
-using System.Linq;
 using UnityEngine;
 using UnityEngine.Audio;
 using VN;
@@ -7,9 +6,6 @@ using Xunit;
 /// <summary>Music, one-shots and bus volumes through VNAudioManager, as the story and the menus drive it.</summary>
 public sealed class AudioTests : GameTest
 {
-    static AudioSource Music(string clip) =>
-        new[] { VNAudioManager.I.musicA, VNAudioManager.I.musicB }.FirstOrDefault(s => s.clip != null && s.clip.name == clip);
-
     [Fact]
     public void MusicCrossfadesStopsWithAFadePausesInTheSystemMenuAndOneShotsReachTheirSources()
     {

@@ -63,6 +63,10 @@ public abstract class GameTest : IDisposable
 
     protected static string SlotPath(int slot) => VNSavePaths.GetSlotArchivePath(slot);
 
+    /// <summary>The music source holding the clip, or null.</summary>
+    protected static AudioSource Music(string clip) =>
+        new[] { VNAudioManager.I.musicA, VNAudioManager.I.musicB }.FirstOrDefault(s => s.clip != null && s.clip.name == clip);
+
     /// <summary>Main menu, New Game, and the first line shown.</summary>
     protected void NewGame()
     {

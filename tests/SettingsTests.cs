@@ -28,7 +28,7 @@ public sealed class SettingsTests : GameTest
         Do("esc", "click New Game");
         Assert.Equal("Ночной рынок Вела открывается в сумерках.", Body);
         // The story's music fades in at full source volume; the mixer still holds the setting.
-        Assert.Equal("town", VNAudioManager.I.musicA.isPlaying ? VNAudioManager.I.musicA.clip.name : VNAudioManager.I.musicB.clip.name);
+        Assert.True(Music("town").isPlaying);
         Assert.Equal(-4.437f, MusicDb(), 2);
     }
 
