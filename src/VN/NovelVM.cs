@@ -462,6 +462,10 @@ namespace VN
             _file = data.file;
             _script = LoadScript(_file);
 
+            _choiceHistory.Clear();
+            if (data.choices != null && data.choices.Count > 0)
+                _choiceHistory.AddRange(data.choices);
+
             // 4) post-load jump (used by World hub)
             if (!string.IsNullOrWhiteSpace(postLoadJumpLabel)
                 && _script.labels.TryGetValue(postLoadJumpLabel, out int jumpPc))
@@ -485,10 +489,6 @@ namespace VN
                 }
                 yield break;
             }
-
-            _choiceHistory.Clear();
-            if (data.choices != null && data.choices.Count > 0)
-                _choiceHistory.AddRange(data.choices);
 
             _pendingMenuWait = null;
             if (data.menuWait != null && data.menuWait.active)
