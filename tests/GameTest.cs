@@ -57,6 +57,7 @@ public abstract class GameTest : IDisposable
 
     protected static GameObject Named(string name) => EngineHost.Objects.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
     protected static string Label(string buttonName) => Named(buttonName).GetComponentInChildren<TMP_Text>(true).text;
+    protected static Image Actor(string name) => Named("Actor_" + name).GetComponent<Image>();
 
     protected static string[] Choices() =>
         Stage.choicesPanel.GetComponentsInChildren<Button>().Select(b => b.GetComponentInChildren<TMP_Text>().text).ToArray();

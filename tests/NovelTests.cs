@@ -9,8 +9,6 @@ using Xunit;
 /// <summary>The story in the Game scene: lines, menus, variables, calls, the stage, history, skip, auto and parallax.</summary>
 public sealed class NovelTests : GameTest
 {
-    static Image Actor(string name) => Named("Actor_" + name).GetComponent<Image>();
-
     [Fact]
     public void NewGameTypesTheFirstLineAnAdvanceShowsItWholeAndTheNextGoesOn()
     {

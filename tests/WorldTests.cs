@@ -52,7 +52,7 @@ public sealed class WorldTests : GameTest
         Do("touch GroveDoor", "f5", "f9");
         // The load replays the forest path: Mira stays at the left, where the shop path's
         // "show mira smile at right" would have moved her.
-        Assert.Equal(-500f, Named("Actor_mira").GetComponent<Image>().rectTransform.anchoredPosition.x);
+        Assert.Equal(-500f, Actor("mira").rectTransform.anchoredPosition.x);
         Assert.Equal("You found the grove, and Mira trusted you all the way.", Body);
     }
 
