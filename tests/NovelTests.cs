@@ -131,6 +131,11 @@ public sealed class NovelTests : GameTest
         Assert.True(fade > 0.9f);
         Assert.Equal(0f, Stage.fadeOverlay.alpha);
         Assert.Equal("A bell rings as you push the shop door.", Body);
+
+        // A sprite that doesn't load leaves the image off through a fade-in.
+        Stage.StartCoroutine(Stage.Show("mira", "nosuch", "char", AnchorPos.Named("left"), TransitionType.Dissolve, 0.4f));
+        Frames(2);
+        Assert.False(mira.enabled);
     }
 
     [Fact]

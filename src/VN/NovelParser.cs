@@ -590,13 +590,19 @@ namespace VN
                 Throw(fileName, lineNo, raw, FirstNonWsColumn(raw), "Unknown command: " + trimmed);
             }
 
-            // finish if-chains
+            // finish if-chains and menus
             while (blockStack.Count > 0)
             {
                 var top = blockStack.Pop();
                 if (top is IfChain ic)
                 {
                     PatchIfChainEnd(script, ic, lines.Length);
+                }
+                // A menu still open at the end of the file is rejected at its "menu:" line.
+                else if (top is (string kind, int menuIndent, int menuIdx) && kind == "menu" && ((MenuInst)script.instructions[menuIdx]).options.Count == 0)
+                {
+                    int menuLine = script.instructions[menuIdx].line;
+                    Throw(fileName, menuLine, lines[menuLine - 1], FirstNonWsColumn(lines[menuLine - 1]), "Menu has no options.");
                 }
             }
 

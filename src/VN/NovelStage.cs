@@ -258,10 +258,11 @@ namespace VN
                 while (_paused) yield return null;
 
                 // Skip is checked again each frame so turning it on during typing ends the line at
-                // once. This exit does not clear _isPrinting.
+                // once.
                 if (playback != null && playback.skip)
                 {
                     bodyText.maxVisibleCharacters = int.MaxValue;
+                    _isPrinting = false;
                     yield break;
                 }
 
@@ -649,9 +650,10 @@ namespace VN
             float t = 0f;
             var c = img.color;
             // Alpha is set to the start value and the image is turned on before the first frame,
-            // so a fade-in never flashes at full alpha.
+            // so a fade-in never flashes at full alpha. An image with no sprite stays off, since
+            // it would draw as a plain rectangle.
             img.color = new Color(c.r, c.g, c.b, a);
-            img.enabled = true;
+            img.enabled = img.sprite != null;
 
             while (t < time)
             {
