@@ -45,6 +45,17 @@ public sealed class AudioTests : GameTest
         Assert.False(forest.isPlaying);
         Assert.Null(forest.clip);
         Assert.Equal("Forest", SceneName);
+
+        // The same clip asked for while a stop fades out plays on.
+        var clip = Resources.Load<AudioClip>("VN/audio/music/forest");
+        audio.PlayMusic(clip, true, 0f);
+        audio.StopMusic(1f);
+        Frames(30);
+        audio.PlayMusic(clip, true, 0.2f);
+        Frames(90);
+        var again = Music("forest");
+        Assert.True(again != null && again.isPlaying);
+        Assert.Equal(1f, again.volume);
     }
 
     [Fact]
@@ -57,6 +68,11 @@ public sealed class AudioTests : GameTest
         audio.SetBusVolume(VNAudioBus.Master, 0.5f);
         audio.SetBusVolume(VNAudioBus.Sfx, 0.5f);
         Assert.Equal(0.25f, audio.sfx.volume, 3);
+        // Music fades in to the music volume times master, not to full.
+        audio.SetBusVolume(VNAudioBus.Music, 0.5f);
+        audio.PlayMusic(Resources.Load<AudioClip>("VN/audio/music/town"), true, 0.2f);
+        Frames(30);
+        Assert.Equal(0.25f, Music("town").volume, 3);
 
         var mixer = new AudioMixer("MasterVol", "MusicVol", "SfxVol", "VoiceVol");
         audio.mixer = mixer;

@@ -114,6 +114,15 @@ namespace VN
         bool _musicUsingA = true;
         Coroutine _musicFadeCo;
         /// <summary>
+        /// The fade that _musicFadeCo runs, kept so ResumeMusic can carry on a fade that
+        /// PauseMusic stopped.
+        /// </summary>
+        IEnumerator _musicFade;
+        /// <summary>
+        /// Set by StopMusic, so the clip that is fading out doesn't count as already playing.
+        /// </summary>
+        bool _musicStopping = false;
+        /// <summary>
         /// Pause state remembers which music sources were actually playing, so resume restarts only
         /// those.
         /// </summary>
@@ -327,11 +336,14 @@ namespace VN
         }
 
         /// <summary>
-        /// Prefers a source that is playing and audible, so during a crossfade the incoming clip
-        /// counts as current; otherwise any assigned clip is returned.
+        /// Prefers the source the last PlayMusic faded in, then a source that is playing and
+        /// audible, so during a crossfade the incoming clip counts as current; otherwise any
+        /// assigned clip is returned.
         /// </summary>
         AudioClip GetCurrentMusicClip()
         {
+            var current = _musicUsingA ? musicA : musicB;
+            if (current != null && current.isPlaying && current.clip != null) return current.clip;
             if (musicA != null && musicA.isPlaying && musicA.clip != null && musicA.volume > 0.001f) return musicA.clip;
             if (musicB != null && musicB.isPlaying && musicB.clip != null && musicB.volume > 0.001f) return musicB.clip;
             if (musicA != null && musicA.clip != null) return musicA.clip;
@@ -357,7 +369,7 @@ namespace VN
             if (musicIfChanged)
             {
                 var cur = GetCurrentMusicClip();
-                if (cur == clip)
+                if (cur == clip && !_musicStopping)
                 {
                     // Already playing this clip; ensure loop flag and bail.
                     if (musicA != null && musicA.isPlaying || musicB != null && musicB.isPlaying)
@@ -375,6 +387,7 @@ namespace VN
             var to   = _musicUsingA ? musicB : musicA;
 
             _musicUsingA = !_musicUsingA;
+            _musicStopping = false;
 
             to.clip = clip;
             to.loop = loop;
@@ -384,7 +397,7 @@ namespace VN
             // Only one fade runs at a time; a stopped fade leaves volumes where they were, and the
             // new fade starts from those.
             if (_musicFadeCo != null) StopCoroutine(_musicFadeCo);
-            _musicFadeCo = StartCoroutine(CrossFade(from, to, fadeSeconds));
+            _musicFadeCo = StartCoroutine(_musicFade = CrossFade(from, to, fadeSeconds));
         }
 
         public void PlayMenuMusic(bool forceRestart = false)
@@ -401,7 +414,7 @@ namespace VN
             if (!forceRestart && musicIfChanged)
             {
                 var cur = GetCurrentMusicClip();
-                if (cur == clip)
+                if (cur == clip && !_musicStopping)
                 {
                     if ((musicA != null && musicA.isPlaying) || (musicB != null && musicB.isPlaying))
                         return;
@@ -440,12 +453,13 @@ namespace VN
             EnsureSources();
 
             if (_musicFadeCo != null) StopCoroutine(_musicFadeCo);
-            _musicFadeCo = StartCoroutine(FadeOutBoth(fadeSeconds));
+            _musicStopping = true;
+            _musicFadeCo = StartCoroutine(_musicFade = FadeOutBoth(fadeSeconds));
         }
 
         /// <summary>
-        /// Stops any running fade, so volumes freeze mid-fade and resuming continues at those
-        /// levels.
+        /// Stops any running fade, so volumes freeze mid-fade, and resuming carries the fade on
+        /// from those levels.
         /// </summary>
         public void PauseMusic()
         {
@@ -478,10 +492,17 @@ namespace VN
 
             if (_pausedAWasPlaying && musicA != null) musicA.UnPause();
             if (_pausedBWasPlaying && musicB != null) musicB.UnPause();
+            if (_musicFade != null && _musicFadeCo == null) _musicFadeCo = StartCoroutine(_musicFade);
 
             _pausedAWasPlaying = false;
             _pausedBWasPlaying = false;
         }
+
+        /// <summary>
+        /// A music source's full volume: 1 with a mixer, which applies the bus volumes itself;
+        /// else the music volume times master, as ApplyVolumes sets it.
+        /// </summary>
+        float MusicFull => mixer != null ? 1f : music01 * master01;
 
         /// <summary>
         /// Uses unscaled time so fades still run when Time.timeScale is 0, such as in a paused
@@ -498,15 +519,15 @@ namespace VN
                 // A duration near zero jumps straight to the end values.
                 float a = seconds <= 0.0001f ? 1f : Mathf.Clamp01(t / seconds);
 
-                if (to != null) to.volume = a;
+                if (to != null) to.volume = a * MusicFull;
                 if (from != null) from.volume = Mathf.Lerp(fromStart, 0f, a);
 
                 yield return null;
             }
 
             // Final values are forced after the loop, since the last frame may stop short of
-            // exactly 1 and 0.
-            if (to != null) to.volume = 1f;
+            // exactly full and 0.
+            if (to != null) to.volume = MusicFull;
 
             if (from != null)
             {
@@ -517,6 +538,7 @@ namespace VN
             }
 
             _musicFadeCo = null;
+            _musicFade = null;
         }
 
         IEnumerator FadeOutBoth(float seconds)
@@ -541,6 +563,7 @@ namespace VN
             if (musicB != null) { musicB.volume = 0f; musicB.Stop(); musicB.clip = null; }
 
             _musicFadeCo = null;
+            _musicFade = null;
         }
 
         // -------------------------
