@@ -338,10 +338,11 @@ namespace VN
         /// <summary>
         /// Prefers the source the last PlayMusic faded in, then a source that is playing and
         /// audible, so during a crossfade the incoming clip counts as current; otherwise any
-        /// assigned clip is returned.
+        /// assigned clip is returned. While a stop fades out, no clip is current.
         /// </summary>
         AudioClip GetCurrentMusicClip()
         {
+            if (_musicStopping) return null;
             var current = _musicUsingA ? musicA : musicB;
             if (current != null && current.isPlaying && current.clip != null) return current.clip;
             if (musicA != null && musicA.isPlaying && musicA.clip != null && musicA.volume > 0.001f) return musicA.clip;
@@ -369,7 +370,7 @@ namespace VN
             if (musicIfChanged)
             {
                 var cur = GetCurrentMusicClip();
-                if (cur == clip && !_musicStopping)
+                if (cur == clip)
                 {
                     // Already playing this clip; ensure loop flag and bail.
                     if (musicA != null && musicA.isPlaying || musicB != null && musicB.isPlaying)
@@ -414,7 +415,7 @@ namespace VN
             if (!forceRestart && musicIfChanged)
             {
                 var cur = GetCurrentMusicClip();
-                if (cur == clip && !_musicStopping)
+                if (cur == clip)
                 {
                     if ((musicA != null && musicA.isPlaying) || (musicB != null && musicB.isPlaying))
                         return;
