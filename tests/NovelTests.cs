@@ -96,7 +96,9 @@ public sealed class NovelTests : GameTest
         NextUntilMenu();
         Do("click Go home");
         Assert.Equal("Mira of Vel walks home as the market closes.", Body);
-        // to_shop follows in the file; after end nothing more runs.
+        // A save of the ending loads there, after the menus that jump to it.
+        Do("f5", "f9");
+        Assert.Equal("Mira of Vel walks home as the market closes.", Body);
         Do("next", "next");
         Assert.Equal("Mira of Vel walks home as the market closes.", Body);
     }
@@ -194,6 +196,16 @@ public sealed class NovelTests : GameTest
         Assert.Equal("Between us, trust stands at 2.", Body);
         Do("wait 4");
         Assert.Equal("The lanterns flicker, and the moment plays itself again.", Body);
+
+        // With a save of the player's in slot 3, Ctrl carries the story's "save 3" and "load 3"
+        // through one frame; the load reads the save just made.
+        Do("auto");
+        NextUntilMenu();
+        Do("click The forest path", "esc", "click Save", "click SaveSlot_3", "esc", "esc");
+        Restart();
+        NewGame();
+        Do("hold ctrl", "release ctrl", "hold ctrl");
+        Assert.Equal("So, where do we start?", Body);
     }
 
     [Fact]

@@ -42,11 +42,15 @@ public sealed class SaveTests : GameTest
 
         Do("esc", "esc");
         NextUntilMenu();
-        Do("click The potion shop");
+        // The potion shop, and Esc during its "with fade 0.5": the menu stops the fade halfway.
+        Input.SetKeyDown(KeyCode.Alpha1);
+        Frames(70);
         Do("esc", "click Load", "click LoadSlot_2");
         Assert.Equal("Load slot 2?", ConfirmText("menu"));
+        Assert.True(Stage.fadeOverlay.alpha > 0f);
         Do("click Yes");
         Assert.Equal("First time at the market? Stay close.", Body);
+        Assert.Equal(0f, Stage.fadeOverlay.alpha);
         // trust was 1 when saved; the shop's "set trust += 1" is gone.
         Do("next");
         Assert.Equal("Between us, trust stands at 2.", Body);

@@ -75,7 +75,7 @@ namespace VN
         }
         /// <summary>
         /// This clears menu state and the EventSystem selection but keeps the dialogue text.
-        /// HardResetUI also clears that.
+        /// HardResetUI also clears that, and the fade overlay that a stopped transition left.
         /// </summary>
         public void ResetTransientUI()
         {
@@ -90,6 +90,7 @@ namespace VN
         {
             ResetTransientUI();
             _isPrinting = false;
+            if (fadeOverlay != null) fadeOverlay.alpha = 0f;
             _currentWho = "";
             _currentText = "";
 

@@ -1193,7 +1193,8 @@ namespace VN
 
             if (inst is SaveInst saveInst)
             {
-                if (!fastForward) SaveToSlot(saveInst.slot);
+                // The story waits for the archive, so a load of that slot further on reads it.
+                if (!fastForward) yield return SaveToSlotRoutine(saveInst.slot);
                 yield break;
             }
 
