@@ -326,7 +326,7 @@ namespace VN
                     // close nearest if-chain
                     while (blockStack.Count > 0)
                     {
-                        if (blockStack.Peek() is (string kind3, int mi3, int idx3) && kind3 == "menu")
+                        if (blockStack.Peek() is (string kind, int menuIndent, int menuIdx) && kind == "menu")
                         {
                             // endif inside menu is illegal because menu option lines are blocks too
                             Throw(fileName, lineNo, raw, FirstNonWsColumn(raw), "endif inside menu block (bad indentation/structure). Dedent first.");
