@@ -293,9 +293,9 @@ namespace VN
             };
 
             // stack (bottom->top)
-            var tmp = _callStack.ToArray();
-            Array.Reverse(tmp);
-            data.stack = new List<VNCallFrame>(tmp);
+            var frames = _callStack.ToArray();
+            Array.Reverse(frames);
+            data.stack = new List<VNCallFrame>(frames);
 
             data.choices = new List<MenuChoiceRecord>(_choiceHistory);
 
@@ -547,8 +547,7 @@ namespace VN
             string cacheKey = GetActiveLanguageCode() + "::" + file;
             if (_cache.TryGetValue(cacheKey, out var cached)) return cached;
 
-            string resolvedResourcePath;
-            TextAsset ta = LoadLocalizedScriptAsset(file, GetActiveLanguageCode(), out resolvedResourcePath);
+            TextAsset ta = LoadLocalizedScriptAsset(file, GetActiveLanguageCode(), out _);
 
             if (ta == null)
                 throw new Exception($"[VN] Script not found for '{file}'. Tried: Resources/VN/Scripts/{GetActiveLanguageCode()}/{StripExt(file)}, Resources/VN/Scripts/en/{StripExt(file)}, Resources/VN/Scripts/{StripExt(file)}");
@@ -1100,7 +1099,7 @@ namespace VN
                     {
                         bool eq =
                             ((left is bool) || (right is bool))
-                            ? (GetBool(ifInst.var) == ((right is bool rb) ? rb : (right is string rs2 ? !string.IsNullOrWhiteSpace(rs2) : ToFloat(right) != 0f)))
+                            ? (GetBool(ifInst.var) == ((right is bool rb) ? rb : (right is string rs ? !string.IsNullOrWhiteSpace(rs) : ToFloat(right) != 0f)))
                             : (left is string || right is string)
                                 ? string.Equals(left?.ToString() ?? "", right?.ToString() ?? "", StringComparison.OrdinalIgnoreCase)
                                 : (Mathf.Abs(GetNumber(ifInst.var) - ToFloat(right)) < 0.0001f);
