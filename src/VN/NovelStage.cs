@@ -560,7 +560,7 @@ namespace VN
             var img = go.GetComponent<Image>();
             img.raycastTarget = false;
             img.preserveAspect = true;
-            img.color = new Color(1, 1, 1, 1);
+            img.color = Color.white;
 
             _actors[actor] = img;
             return img;
@@ -661,9 +661,9 @@ namespace VN
                 while (_paused) yield return null;
                 t += Time.unscaledDeltaTime;
                 float u = Mathf.Clamp01(t / Mathf.Max(0.0001f, time));
-                float aa = Mathf.Lerp(a, b, u);
+                float alpha = Mathf.Lerp(a, b, u);
                 c = img.color;
-                img.color = new Color(c.r, c.g, c.b, aa);
+                img.color = new Color(c.r, c.g, c.b, alpha);
                 yield return null;
             }
 

@@ -288,12 +288,11 @@ namespace VN
             }
 
             // Fallback: apply to AudioSources (bus = music01 * master01, etc.)
-            float tm = master01;
-            if (musicA != null) musicA.volume = (music01 * tm);
-            if (musicB != null) musicB.volume = (music01 * tm);
-            if (sfx != null)    sfx.volume    = (sfx01 * tm);
-            if (voice != null)  voice.volume  = (voice01 * tm);
-            if (ui != null)     ui.volume     = (ui01 * tm);
+            if (musicA != null) musicA.volume = (music01 * master01);
+            if (musicB != null) musicB.volume = (music01 * master01);
+            if (sfx != null)    sfx.volume    = (sfx01 * master01);
+            if (voice != null)  voice.volume  = (voice01 * master01);
+            if (ui != null)     ui.volume     = (ui01 * master01);
         }
 
         void ApplyMixerParam(string param, float db)

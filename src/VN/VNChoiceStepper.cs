@@ -151,7 +151,7 @@ namespace VN
             }
 
             int i = Mathf.Clamp(index, 0, Count - 1);
-            valueLabel.text = $"{displayOptions[i] ?? ""}";
+            valueLabel.text = displayOptions[i] ?? "";
         }
     }
 }
