@@ -196,7 +196,7 @@ namespace VN
 
                 bool has = SlotExists(s);
 
-                // ✅ Empty slot must not be clickable
+                // Empty slot must not be clickable
                 btn.interactable = has;
 
                 // Only read meta if slot exists (perf)

@@ -11,7 +11,7 @@ namespace VN
             if (vm == null) vm = FindFirstObjectByType<NovelVM>();
             if (vm == null) return;
 
-            // ✅ Highest priority:
+            // Highest priority:
             if (VNBoot.ReturningFromWorld)
             {
                 int slot = VNBoot.PendingLoadSlot;
